@@ -747,7 +747,7 @@ namespace Waters.DALLENOR
                 }
             }
 
-            OnDiscoveryFinished(new DiscoveryEventArgs(_DiscoveryXml, DiscoveryType.IxroVik) 
+            OnDiscoveryFinished(new DiscoveryEventArgs(discoveryDoc.OuterXml, DiscoveryType.IxroVik) 
                 
                 );
 

@@ -1,0 +1,12 @@
+namespace Waters
+{
+    public enum LoadingState
+    {
+        Detected,
+        Ready,
+        Loading,
+        Finished,
+        Error,
+        Offline
+    }
+}
