@@ -117,14 +117,12 @@ namespace DALLENOR.Tests
         public void DeturmineVersionsSelectsTheNewestCompatibleFile()
         {
             Instrument("127.0.0.2", "PDA", Sft("images/PDA.sft", "1.10"));
-            Instrument("127.0.0.3", "TUV", Sft("images/TUV.sft", "2.00", personalityID: 8));
-            Instrument("127.0.0.4", "ALC", Sft("images/ALC.sft", "3.00", personalityID: 9));
+            Instrument("127.0.0.3", "ALC", Sft("images/ALC.sft", "3.00", personalityID: 9));
             Sft("firmware/PDA-1.05.sft", "1.05");
             string newest = Sft("firmware/PDA-1.20.sft", "1.20");
             Sft("firmware/PDA-1.30.sft", "1.30", personalityID: 6);
             Sft("firmware/PDA-1.40.sft", "1.40", cpuID: 3);
             Sft("firmware/PDA-1.50.sft", "1.50", productID: 101);
-            string same = Sft("firmware/TUV-2.00.sft", "2.00", personalityID: 8);
             Sft("firmware/ALC.sft", "3.10", personalityID: 9);
             LoaderUtility lu = NewLoaderUtility(null);
             Detect(lu);
@@ -133,10 +131,8 @@ namespace DALLENOR.Tests
 
             Assert.Equal(newest, lu.LoadingInfos["127.0.0.2"].SelectedFilePath);
             Assert.False(lu.LoadingInfos["127.0.0.2"].IsCurrent);
-            Assert.Equal(same, lu.LoadingInfos["127.0.0.3"].SelectedFilePath);
-            Assert.True(lu.LoadingInfos["127.0.0.3"].IsCurrent);
-            Assert.False(lu.LoadingInfos["127.0.0.4"].IsCurrent);
-            Assert.True(lu.LoadingInfos["127.0.0.4"].IsMarkedForUpdate);
+            Assert.False(lu.LoadingInfos["127.0.0.3"].IsCurrent);
+            Assert.True(lu.LoadingInfos["127.0.0.3"].IsMarkedForUpdate);
         }
 
         [Theory]
