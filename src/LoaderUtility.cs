@@ -91,7 +91,7 @@ namespace Waters.DALLENOR
                 if (!IPAddress.TryParse(ipaddress, out parsedAddress))
                     return string.Empty;
 
-                Process p = new Process();
+                using Process p = new Process();
 
                 p.StartInfo.FileName = "arp.exe";
                 p.StartInfo.WorkingDirectory = System.Environment.SystemDirectory;
@@ -111,15 +111,13 @@ namespace Waters.DALLENOR
                 if (tS.Contains(ipaddress))
                 {
                     int start = tS.IndexOf(ipaddress);
-                    // Looks only within 40 characters after the IP for a MAC that starts with
-                    // "00-". Other vendor prefixes, or a missing match, lead to the catch or the
-                    // empty result.
-                    int index = tS.IndexOf("00-", start, 40);
+                    // Looks only within 40 characters after the IP for the MAC. A missing match
+                    // leaves the result empty.
                     // 17 characters is "xx-xx-xx-xx-xx-xx": six hex pairs and five dashes.
-                    macAddress = tS.Substring(index, 17); // MAC string is 17 characters long.
+                    macAddress = Regex.Match(tS.Substring(start, 40), "[0-9A-Fa-f]{2}(-[0-9A-Fa-f]{2}){5}").Value; // MAC string is 17 characters long.
                 }
 
-                if (macAddress.Contains("00-"))
+                if (macAddress != String.Empty)
                 {
                     // got it!
                     return macAddress;
@@ -170,7 +168,7 @@ namespace Waters.DALLENOR
         List<string> filteredTypes = new List<string>();
 
         private string _ConfigFileName = String.Empty;
-        bool configInitialized = false;
+        bool configInitialized = true;
         
         private string _InstallDirectory = @"C:\Empower\Instruments";
 
@@ -209,15 +207,16 @@ namespace Waters.DALLENOR
                 try
                 {
                     // Setting the same existing file again is ignored. Any missing path clears the
-                    // name and starts no parse, which leaves configInitialized false.
+                    // name and starts no parse.
                     if (File.Exists(value) && _ConfigFileName != value)
                     {
                         _ConfigFileName = value;
                         // The config is parsed on a pool thread. Callers that depend on the
-                        // lookups wait on configInitialized.
+                        // lookups wait on configInitialized until it is parsed.
+                        configInitialized = false;
                         ThreadPool.QueueUserWorkItem(new WaitCallback(initializeConfig), _ConfigFileName);
                     }
-                    else
+                    else if (!File.Exists(value))
                     {
                         _ConfigFileName = String.Empty;
                     }
@@ -717,8 +716,7 @@ namespace Waters.DALLENOR
             discoveryDoc.XmlResolver = null;
             discoveryDoc.LoadXml(_DiscoveryXml);
 
-            // Filtering blocks until the config file has been parsed. If ConfigFileName is never
-            // set to an existing file, configInitialized stays false and this waits forever.
+            // Filtering blocks until a config file that was set has been parsed.
             filterDHCPXml(discoveryDoc);
 
             List<string> ipAddresses = new List<string>();
@@ -759,7 +757,7 @@ namespace Waters.DALLENOR
         {
             AutoLogger.TraceLog(4, "LoaderUtility::filterDHCPXml");
             
-            // configInitialized is only set in initializeConfig's finally block, so a failed parse
+            // configInitialized is set again in initializeConfig's finally block, so a failed parse
             // still releases the wait, with whatever lookups were read so far.
             while (!configInitialized)
             {
@@ -804,7 +802,9 @@ namespace Waters.DALLENOR
                 if (!File.Exists(filepath))
                     continue;
 
-                FlashHeader file = new FlashHeader(filepath);
+                FlashHeader file = FlashHeader.Create(filepath);
+                if (file == null)
+                    continue;
 
                 // Re-reading replaces any earlier header for the same path, so repeated detection
                 // runs refresh the entries instead of throwing on a duplicate key.
@@ -853,13 +853,17 @@ namespace Waters.DALLENOR
                     else
                     {
 
-                        // Loaders other than ElleRel need a DefaultFileName entry for this short
-                        // name. Otherwise the indexer throws and aborts the whole pass.
-                        // ILoaderInfo is also assumed to be set.
-                        string defaultFileName = Path.Combine(FirmwareSearchPath, firmwareFileNameLookup[instrumentType]);
+                        // Loaders other than ElleRel start on the DefaultFileName entry for this
+                        // short name, where the config has one. A loader whose module was not
+                        // loaded leaves ILoaderInfo unset.
+                        if (firmwareFileNameLookup.ContainsKey(instrumentType))
+                        {
+                            string defaultFileName = Path.Combine(FirmwareSearchPath, firmwareFileNameLookup[instrumentType]);
 
-                        _LoadingInfos[ipaddress].SelectFilePath(defaultFileName, false);
-                        _LoadingInfos[ipaddress].ILoaderInfo.IPAddress = ipaddress;
+                            _LoadingInfos[ipaddress].SelectFilePath(defaultFileName, false);
+                        }
+                        if (_LoadingInfos[ipaddress].ILoaderInfo != null)
+                            _LoadingInfos[ipaddress].ILoaderInfo.IPAddress = ipaddress;
                     }
                 }
             }
@@ -1012,6 +1016,9 @@ namespace Waters.DALLENOR
                 Version fileVersion = null;
 
                 uint firmwareVersionId = fh.IMGcheckField;
+
+                // The candidates are worked out afresh on each pass.
+                info.FileFlashHeaders.Clear();
 
                 // A per-type default file named in the config takes precedence over searching the
                 // file list. The folder scan runs only when this adds nothing. Slashes in short
@@ -1527,22 +1534,32 @@ namespace Waters.DALLENOR
 
                         // With checkIDs, PersonalityID must match and the file's CPUID must not
                         // exceed the instrument's. ProductID must also match except on old
-                        // instruments.
+                        // instruments. A refused file also puts the loader back on the
+                        // previously selected path.
                         if (checkIDs)
                         {
                             if (LoaderType == "ElleRel")
                             {
 
                                 if (InstrumentFlashHeader.PersonalityID != FileFlashHeaders[filepath].PersonalityID)
+                                {
+                                    ILoaderInfo.FilePath = _SelectedFilePath;
                                     return false;
+                                }
 
                                 if (!IsOldInstrument(InstrumentFlashHeader))
                                 {
                                     if (InstrumentFlashHeader.ProductID != FileFlashHeaders[filepath].ProductID)
+                                    {
+                                        ILoaderInfo.FilePath = _SelectedFilePath;
                                         return false;
+                                    }
                                 }
                                 if (InstrumentFlashHeader.CPUID < FileFlashHeaders[filepath].CPUID)
+                                {
+                                    ILoaderInfo.FilePath = _SelectedFilePath;
                                     return false;
+                                }
 
                             }
                         }

@@ -62,6 +62,11 @@ namespace DALLENOR.Tests
             Assert.Equal("2.00", lu.LoadingInfos["127.0.0.3"].InstrumentFlashHeader.Version);
             Assert.All(lu.LoadingInfos.Values, info => Assert.IsType<ElleRel>(info.ILoaderInfo));
             Assert.False(lu.ContainsAlliance());
+
+            // Without a config file nothing is filtered, and discovery does not wait for one.
+            LoaderUtility unconfigured = NewLoaderUtility(String.Empty);
+            Detect(unconfigured);
+            Assert.Contains("127.0.0.4", unconfigured.LoadingInfos.Keys);
         }
 
         [Fact]
@@ -100,11 +105,30 @@ namespace DALLENOR.Tests
         }
 
         [Fact]
+        public void ConfigLoaderWithoutDefaultFileOrModuleLeavesTheFileUnselected()
+        {
+            string config = Path.Combine(_Dir, "config.xml");
+            File.WriteAllText(config, "<LoaderConfig><Instruments><ALC><LoaderType>AllianceLoader</LoaderType></ALC>"
+                + "<TUV><LoaderType>MissingLoader</LoaderType><DefaultFileName>TUV.sft</DefaultFileName></TUV></Instruments>"
+                + "<Loaders><AllianceLoader><LoaderModule>AllianceLoader.dll</LoaderModule><Class>Waters.DALLENOR.AllianceLoader</Class></AllianceLoader></Loaders></LoaderConfig>");
+            Instrument("127.0.0.2", "ALC", Sft("images/ALC.sft", "3.00", personalityID: 9));
+            Instrument("127.0.0.3", "TUV", null);
+            LoaderUtility lu = NewLoaderUtility(config);
+
+            Detect(lu);
+
+            Assert.Equal("AllianceLoader", lu.LoadingInfos["127.0.0.2"].LoaderType);
+            Assert.False(lu.LoadingInfos["127.0.0.2"].IsFilePathSelected);
+            Assert.Null(lu.LoadingInfos["127.0.0.3"].ILoaderInfo);
+        }
+
+        [Fact]
         public void FileFlashHeadersCoverSubfolders()
         {
             string top = Sft("firmware/PDA-1.20.sft", "1.20");
             string nested = Sft("firmware/old/PDA-1.05.sft", "1.05");
             File.WriteAllText(Path.Combine(_Dir, "firmware", "notes.txt"), "not firmware");
+            File.WriteAllText(Path.Combine(_Dir, "firmware", "truncated.sft"), "too short for a header");
             LoaderUtility lu = NewLoaderUtility(null);
 
             Detect(lu);
@@ -175,6 +199,11 @@ namespace DALLENOR.Tests
             LoaderUtility.InstrumentLoadingInfo info = Versions(lu, Sft("images/PDA.sft", "1.10"), configured, Sft("firmware/PDA-1.20.sft", "1.20"));
 
             Assert.Equal(configured, info.SelectedFilePath);
+
+            // A second pass after the load works the candidates out again.
+            info.InstrumentFlashHeader = new FlashHeader(configured);
+            lu.deturmineILIVersions(info);
+            Assert.True(info.IsCurrent);
         }
 
         [Fact]
@@ -193,6 +222,7 @@ namespace DALLENOR.Tests
             Assert.False(info.SelectFilePath(higherCpu, true));
             Assert.False(info.SelectFilePath(Path.Combine(_Dir, "missing.sft"), true));
             Assert.Equal(compatible, info.SelectedFilePath);
+            Assert.Equal(compatible, info.ILoaderInfo.FilePath);
 
             LoaderUtility.OverrideValidation = true;
             try
