@@ -1010,12 +1010,10 @@ namespace Waters.DALLENOR
 
                 bool isBootLoader = IsBootLoader(fh);
                 
-                bool isOldInstrument = isOldInstrument = IsOldInstrument(fh);
+                bool isOldInstrument = IsOldInstrument(fh);
 
                 Version firmwareVersion = GetVersionFromString(fh.Version);
                 Version fileVersion = null;
-
-                uint firmwareVersionId = fh.IMGcheckField;
 
                 // The candidates are worked out afresh on each pass.
                 info.FileFlashHeaders.Clear();
@@ -1071,7 +1069,6 @@ namespace Waters.DALLENOR
                     {
                         if (fh.PersonalityID == _FileFlashHeaders[filepath].PersonalityID)
                         {
-                            #region MyRegion
                              FlashHeader ffh = _FileFlashHeaders[filepath];
 
                              if (isOldInstrument)
@@ -1142,8 +1139,6 @@ namespace Waters.DALLENOR
                                          }
                                      }
                                  }
-                                 #endregion
-
                              }
                              else
                              {
