@@ -106,15 +106,15 @@ namespace Waters.DALLENOR
 
                 string macAddress = "";
                 // read all
-                string tS = SR.ReadToEnd();
+                string arpOutput = SR.ReadToEnd();
 
-                if (tS.Contains(ipaddress))
+                if (arpOutput.Contains(ipaddress))
                 {
-                    int start = tS.IndexOf(ipaddress);
+                    int start = arpOutput.IndexOf(ipaddress);
                     // Looks only within 40 characters after the IP for the MAC. A missing match
                     // leaves the result empty.
                     // 17 characters is "xx-xx-xx-xx-xx-xx": six hex pairs and five dashes.
-                    macAddress = Regex.Match(tS.Substring(start, 40), "[0-9A-Fa-f]{2}(-[0-9A-Fa-f]{2}){5}").Value; // MAC string is 17 characters long.
+                    macAddress = Regex.Match(arpOutput.Substring(start, 40), "[0-9A-Fa-f]{2}(-[0-9A-Fa-f]{2}){5}").Value; // MAC string is 17 characters long.
                 }
 
                 if (macAddress != String.Empty)
@@ -1088,15 +1088,15 @@ namespace Waters.DALLENOR
                                      continue;
                                  }
 
-                                 string[] moveTargets = new string[info.FileFlashHeaders.Keys.Count];
-                                 info.FileFlashHeaders.Keys.CopyTo(moveTargets, 0);
+                                 string[] keptFilePaths = new string[info.FileFlashHeaders.Keys.Count];
+                                 info.FileFlashHeaders.Keys.CopyTo(keptFilePaths, 0);
 
                                  // A new file with the same ProductID as one already kept is added
                                  // only through the version comparison below. A file with a new
                                  // ProductID is kept alongside the others, so different boot
                                  // loaders can coexist.
                                  bool potentiallyNewBootLoader = false;
-                                 foreach (string key in moveTargets)
+                                 foreach (string key in keptFilePaths)
                                  {
                                      if (ffh.ProductID == info.FileFlashHeaders[key].ProductID)
                                          potentiallyNewBootLoader = true;
@@ -1104,12 +1104,12 @@ namespace Waters.DALLENOR
                                  if (!potentiallyNewBootLoader)
                                      info.FileFlashHeaders.Add(filepath, ffh);
 
-                                 moveTargets = new string[info.FileFlashHeaders.Keys.Count];
-                                 info.FileFlashHeaders.Keys.CopyTo(moveTargets, 0);
+                                 keptFilePaths = new string[info.FileFlashHeaders.Keys.Count];
+                                 info.FileFlashHeaders.Keys.CopyTo(keptFilePaths, 0);
 
                                  // Walks a snapshot of the keys, because entries are removed and
                                  // added inside the loop.
-                                 foreach (string key in moveTargets)
+                                 foreach (string key in keptFilePaths)
                                  {
                                      if (ffh.ProductID != info.FileFlashHeaders[key].ProductID)
                                          continue; // if we have two different boot loaders, we'll only load the one matching the instrument
@@ -1152,9 +1152,9 @@ namespace Waters.DALLENOR
                                          continue;
                                      }
 
-                                     string[] moveTargets = new string[info.FileFlashHeaders.Keys.Count];
-                                     info.FileFlashHeaders.Keys.CopyTo(moveTargets, 0);
-                                     foreach (string key in moveTargets)
+                                     string[] keptFilePaths = new string[info.FileFlashHeaders.Keys.Count];
+                                     info.FileFlashHeaders.Keys.CopyTo(keptFilePaths, 0);
+                                     foreach (string key in keptFilePaths)
                                      {
 
                                          Version intermediateVersion = GetVersionFromString(info.FileFlashHeaders[key].Version);
