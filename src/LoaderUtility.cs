@@ -700,8 +700,7 @@ namespace Waters.DALLENOR
                 {
                     // When the timeout hits, listeners get a null DiscoveryXml. They must handle
                     // null as well as "ERROR".
-                    OnDiscoveryFinished(new DiscoveryEventArgs(null, DiscoveryType.IxroVik) 
-                    );
+                    OnDiscoveryFinished(new DiscoveryEventArgs(null, DiscoveryType.IxroVik));
                     return;
                 }
                 // "ERROR" is the marker the worker thread writes when the discovery call throws.
@@ -745,9 +744,7 @@ namespace Waters.DALLENOR
                 }
             }
 
-            OnDiscoveryFinished(new DiscoveryEventArgs(discoveryDoc.OuterXml, DiscoveryType.IxroVik) 
-                
-                );
+            OnDiscoveryFinished(new DiscoveryEventArgs(discoveryDoc.OuterXml, DiscoveryType.IxroVik));
 
             retrieveInstrumentFlashHeaders(ipAddresses.ToArray());
         }
